@@ -155,7 +155,7 @@ public class MineRock5 : MonoBehaviour, IDestructible
 {
     public List<string> m_dropItems = new List<string> { "IronScrap", "IronScrap", "IronScrap" };
     public float m_dropRadius = 0.5f;
-    internal readonly List<Collider> m_hitAreas = new List<Collider>();
+    public readonly List<Collider> m_hitAreas = new List<Collider>();
 
     public void Damage(HitData hit)
     {
@@ -248,7 +248,7 @@ public static class Prefabs
         return GameCamera.instance;
     }
 
-    private static Quaternion Facing(Vector3 direction)
+    public static Quaternion Facing(Vector3 direction)
     {
         float flat = (float)Math.Sqrt(direction.x * direction.x + direction.z * direction.z);
         return Quaternion.Euler((float)(-Math.Atan2(direction.y, flat) * 180 / Math.PI), (float)(Math.Atan2(direction.x, direction.z) * 180 / Math.PI), 0f);
