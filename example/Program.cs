@@ -25,8 +25,22 @@ internal static class Program
         Collider buried = pile.m_hitAreas[0], atFace = pile.m_hitAreas[1], open = pile.m_hitAreas[2];
         Player player = Prefabs.Player(new Vector3(0f, Floor, 1.2f), new Vector3(0f, Floor, 3f), Skills.SkillType.Pickaxes);
 
-        Console.WriteLine("\n-- Swing at the jagged wall, crosshair on the buried bit");
         Prefabs.Camera(new Vector3(0.3f, Floor + 1.8f, -1f), new Vector3(0.9f, Floor + 1.3f, 2.55f));
+
+        Console.WriteLine("\n-- Pickaxe drawn in the crypt, Style Glint");
+        Markers(pile, 6);
+        Console.WriteLine("\n-- Style Glow");
+        Plugin.Style.Value = Plugin.HighlightStyle.Glow;
+        Markers(pile, 3);
+        Console.WriteLine("\n-- Pickaxe put away");
+        ItemDrop.ItemData pickaxe = player.m_rightItem;
+        player.m_rightItem = null;
+        Markers(pile, 1);
+        Console.WriteLine("\n-- Pickaxe drawn again");
+        player.m_rightItem = pickaxe;
+        Markers(pile, 1);
+
+        Console.WriteLine("\n-- Swing at the jagged wall, crosshair on the buried bit");
         Swing(player);
         Drops("buried bit", player.transform.position + Vector3.up * 0.5f);
 
@@ -41,8 +55,34 @@ internal static class Program
         Swing(player);
         Drops("open bit", open.bounds.center);
 
+        Console.WriteLine("\n-- Out of the crypt");
+        Place(player, new Vector3(0f, 20f, 1.2f), new Vector3(0f, 20f, 3f));
+        Markers(pile, 1);
+
         UnityEngine.Object.Destroy(host);
         Console.WriteLine("\nAfter unload: Attack.AddHitPoint patched: " + Patched(typeof(Attack), "AddHitPoint") + ", MineRock5.DamageArea patched: " + Patched(typeof(MineRock5), "DamageArea"));
+    }
+
+    // Plays the given number of half seconds and prints each marker after each: the bit it marks (a glow hangs on
+    // its bit, a glint floats in front of it), whether it shows, where, and its material's colour.
+    private static void Markers(MineRock5 pile, int halfSeconds)
+    {
+        for (int i = 0; i < halfSeconds; i++)
+        {
+            Frames(15);
+            int count = 0;
+            foreach (Renderer marker in Resources.FindObjectsOfTypeAll<Renderer>())
+            {
+                Collider bit = pile.m_hitAreas.Find(b => marker.transform.IsChildOf(b.transform)) ?? pile.m_hitAreas.Find(b => Vector3.Distance(b.bounds.center, marker.transform.position) < 1.5f);
+                Console.WriteLine("t=" + Time.time.ToString("0.0") + " " + marker.name + " on " + bit.name + ": " + (marker.gameObject.activeInHierarchy ? "shown" : "hidden") + " at " + marker.transform.position + ", colour " + marker.sharedMaterial.GetColor("_TintColor"));
+                count++;
+            }
+
+            if (count == 0)
+            {
+                Console.WriteLine("t=" + Time.time.ToString("0.0") + " no markers");
+            }
+        }
     }
 
     private static void Place(Player player, Vector3 feet, Vector3 facing)
