@@ -27,6 +27,14 @@ internal static class Program
 
         Prefabs.Camera(new Vector3(0.3f, Floor + 1.8f, -1f), new Vector3(0.9f, Floor + 1.3f, 2.55f));
 
+        Console.WriteLine("\n-- LogDetails on for the first scan, then DebugText on for one frame");
+        Plugin.LogDetails.Value = true;
+        Frames(1);
+        Plugin.DebugText.Value = true;
+        Frames(1);
+        Plugin.DebugText.Value = false;
+        Plugin.LogDetails.Value = false;
+
         Console.WriteLine("\n-- Pickaxe drawn in the crypt, Style Glint");
         Markers(pile, 6);
         Console.WriteLine("\n-- Style Glow");
@@ -40,8 +48,15 @@ internal static class Program
         player.m_rightItem = pickaxe;
         Markers(pile, 1);
 
-        Console.WriteLine("\n-- Swing at the jagged wall, crosshair on the buried bit");
+        Console.WriteLine("\n-- ShowIndicator turned off while the game runs, then on");
+        Plugin.HighlightStuckScrap.Value = false;
+        Markers(pile, 1);
+        Plugin.HighlightStuckScrap.Value = true;
+
+        Console.WriteLine("\n-- Swing at the jagged wall, crosshair on the buried bit, with LogDetails on");
+        Plugin.LogDetails.Value = true;
         Swing(player);
+        Plugin.LogDetails.Value = false;
         Drops("buried bit", player.transform.position + Vector3.up * 0.5f);
 
         Console.WriteLine("\n-- Swing at the unlisted wall, crosshair on the bit at its face");

@@ -861,7 +861,7 @@ namespace UnityEngine
         {
             if (text.Length > 0)
             {
-                Console.WriteLine(text);
+                Console.WriteLine(text.TrimEnd('\n'));
             }
         }
     }
