@@ -125,11 +125,9 @@ namespace BepInEx.Configuration
     {
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
         {
-            Description = description;
             AcceptableValues = acceptableValues;
         }
 
-        public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
     }
 

@@ -244,15 +244,11 @@ namespace UnityEngine
 
     public static class Random
     {
-        private static System.Random _random = new System.Random(1);
+        // Seeded, so that every run plays the same.
+        private static readonly System.Random Generator = new System.Random(1);
 
-        public static void InitState(int seed)
-        {
-            _random = new System.Random(seed);
-        }
-
-        public static float value => (float)_random.NextDouble();
-        public static int Range(int min, int max) => _random.Next(min, max);
+        public static float value => (float)Generator.NextDouble();
+        public static int Range(int min, int max) => Generator.Next(min, max);
         public static float Range(float min, float max) => min + (max - min) * value;
 
         public static Vector3 insideUnitSphere
