@@ -1,7 +1,6 @@
 // The game's part: loads the plug-in as BepInEx would, lays a small sunken crypt above y 3000, plays it and prints
 // what happens, then unloads the plug-in.
 using System;
-using System.Collections.Generic;
 using ElviVik;
 using HarmonyLib;
 using UnityEngine;
@@ -19,10 +18,10 @@ internal static class Program
         // A jagged wall with a scrap bit half buried in it, an unlisted wall whose collider carries a listed name with
         // a bit at its face, and a bit in the open.
         Room room = Prefabs.Room(Room.Theme.SunkenCrypt);
-        Collider jagged = Prefabs.Block(room, "SunkenKit_int_wall_1x2", "stone_low", new Vector3(0f, Floor + 1f, 3f), new Vector3(3f, 2f, 0.5f));
-        Collider unlisted = Prefabs.Block(room, "SunkenKit_int_wall_4x4", "stone", new Vector3(-4f, Floor + 1f, 3f), new Vector3(3f, 2f, 0.5f));
+        Prefabs.Block(room, "SunkenKit_int_wall_1x2", "stone_low", new Vector3(0f, Floor + 1f, 3f), new Vector3(3f, 2f, 0.5f));
+        Prefabs.Block(room, "SunkenKit_int_wall_4x4", "stone", new Vector3(-4f, Floor + 1f, 3f), new Vector3(3f, 2f, 0.5f));
         MineRock5 pile = Prefabs.ScrapPile(0.6f, new Vector3(0.9f, Floor + 1.3f, 2.85f), new Vector3(-4.9f, Floor + 1.3f, 2.45f), new Vector3(-1.5f, Floor + 0.3f, 0.5f));
-        Collider buried = pile.m_hitAreas[0], atFace = pile.m_hitAreas[1], open = pile.m_hitAreas[2];
+        Collider atFace = pile.m_hitAreas[1], open = pile.m_hitAreas[2];
         Player player = Prefabs.Player(new Vector3(0f, Floor, 1.2f), new Vector3(0f, Floor, 3f), Skills.SkillType.Pickaxes);
 
         Prefabs.Camera(new Vector3(0.3f, Floor + 1.8f, -1f), new Vector3(0.9f, Floor + 1.3f, 2.55f));
