@@ -163,10 +163,18 @@ internal static class Markers
             colours[i] = new Color32(255, 255, 255, 255);
         }
         glow.colors32 = colours;
-        // Clearing only drops the lookup. Meshes already assigned stay on their renderers.
+        // Past 512 copies, those that no shown glow draws are destroyed and dropped from the lookup.
         if (GlowMeshes.Count > 512)
         {
-            GlowMeshes.Clear();
+            List<Marker> shown = new List<Marker>(Shown.Values);
+            foreach (KeyValuePair<int, Mesh> entry in new List<KeyValuePair<int, Mesh>>(GlowMeshes))
+            {
+                if (!shown.Exists(m => m.IsGlow && m.Edges != null && m.Edges.GetComponent<MeshFilter>().sharedMesh == entry.Value))
+                {
+                    Object.Destroy(entry.Value);
+                    GlowMeshes.Remove(entry.Key);
+                }
+            }
         }
         GlowMeshes[id] = glow;
         return glow;
@@ -448,9 +456,6 @@ internal static class Markers
                 touching = true;
             }
         }
-        // Touching is recorded whether or not the bit ends up stuck, because LowInRock needs it
-        // for bits that are only partly buried.
-        Touching[id] = touching;
         float buried = touching ? BuriedShare(bit) : 0f;
         // Stuck needs two things: contact with a jagged block, and at least half the sample points
         // inside any non-pile crypt rock. For example, 5 of 9 points gives 0.56, which counts.
@@ -462,6 +467,9 @@ internal static class Markers
             Stuck.Clear();
             Touching.Clear();
         }
+        // Touching is recorded whether or not the bit ends up stuck, because LowInRock needs it
+        // for bits that are only partly buried.
+        Touching[id] = touching;
         Stuck[id] = stuck;
         if (stuck && Plugin.LogDetails.Value)
         {
