@@ -194,8 +194,8 @@ internal static class Markers
             return;
         }
         Player player = Player.m_localPlayer;
-        // Feet below y 3000 count as outside the crypt, the same test DebugGui shows.
-        if (player == null || player.transform.position.y < 3000f)
+        // Feet below DungeonHeight count as outside the crypt, the same test DebugGui shows.
+        if (player == null || player.transform.position.y < Plugin.DungeonHeight)
         {
             if (Shown.Count > 0)
             {
@@ -272,7 +272,7 @@ internal static class Markers
                 string fog = RenderSettings.fog
                     ? RenderSettings.fogMode + " density " + RenderSettings.fogDensity.ToString("0.000") + " start " + RenderSettings.fogStartDistance.ToString("0.0") + " end " + RenderSettings.fogEndDistance.ToString("0.0")
                     : "off";
-                Plugin.Log.LogInfo("[ElviVik] Glint on " + marker.Bit.name + ": " + marker.Points.Count + " visible spots, " + distance.ToString("0.0") + " m from the camera; fog " + fog + ", made " + FogBoost(distance).ToString("0.0") + "x brighter for it.");
+                Plugin.Log.LogInfo(Plugin.LogTag + "Glint on " + marker.Bit.name + ": " + marker.Points.Count + " visible spots, " + distance.ToString("0.0") + " m from the camera; fog " + fog + ", made " + FogBoost(distance).ToString("0.0") + "x brighter for it.");
             }
             // The wave rises from 0 to 1 and back over the glint's life.
             float wave = Mathf.Sin(Mathf.PI * age / glintLength);
@@ -320,7 +320,7 @@ internal static class Markers
         }
         catch (System.Exception ex)
         {
-            Plugin.Log.LogWarning("[ElviVik] Highlighting stuck scrap failed: " + ex.Message);
+            Plugin.Log.LogWarning(Plugin.LogTag + "Highlighting stuck scrap failed: " + ex.Message);
             // After a failure, scanning backs off for 10 s instead of retrying every second.
             _nextScan = Time.time + 10f;
         }
@@ -397,7 +397,7 @@ internal static class Markers
                     // NoOutline only makes the log appear once per bit.
                     if (Plugin.LogDetails.Value && NoOutline.Add(id))
                     {
-                        Plugin.Log.LogInfo("[ElviVik] Could not highlight stuck scrap bit " + bit.name + " (no see-through shader, or no shape to glow).");
+                        Plugin.Log.LogInfo(Plugin.LogTag + "Could not highlight stuck scrap bit " + bit.name + " (no see-through shader, or no shape to glow).");
                     }
                     continue;
                 }
@@ -477,7 +477,7 @@ internal static class Markers
             string where = player != null
                 ? " (" + (bounds.center.y - player.transform.position.y).ToString("0.0") + " m above your feet, " + Vector3.Distance(Plugin.Chest(player), bounds.center).ToString("0.0") + " m from your chest)"
                 : string.Empty;
-            Plugin.Log.LogInfo("[ElviVik] Found stuck scrap bit " + bit.name + where + ", " + Mathf.RoundToInt(buried * 100f) + "% in rock.");
+            Plugin.Log.LogInfo(Plugin.LogTag + "Found stuck scrap bit " + bit.name + where + ", " + Mathf.RoundToInt(buried * 100f) + "% in rock.");
         }
         return stuck;
     }
@@ -772,12 +772,12 @@ internal static class Markers
                 }
                 _glowShader = shader;
                 _additive = list == AdditiveShaders;
-                Plugin.Log.LogInfo("[ElviVik] Stuck scrap glow drawn with shader \"" + name + "\" (" + (_additive ? "adds light" : "see-through blend") + ").");
+                Plugin.Log.LogInfo(Plugin.LogTag + "Stuck scrap glow drawn with shader \"" + name + "\" (" + (_additive ? "adds light" : "see-through blend") + ").");
                 return _glowShader;
             }
         }
         // Nothing is cached on failure, so each later Make repeats the search and the warning.
-        Plugin.Log.LogWarning("[ElviVik] No see-through shader found for the stuck scrap glow; no glow is drawn.");
+        Plugin.Log.LogWarning(Plugin.LogTag + "No see-through shader found for the stuck scrap glow; no glow is drawn.");
         return null;
     }
 
@@ -811,7 +811,7 @@ internal static class Markers
         }
         Camera cam = GameCamera.instance != null ? GameCamera.instance.GetComponent<Camera>() : null;
         StringBuilder text = new StringBuilder();
-        text.Append("<b>Unreachable Scrap debug</b>  in crypt: ").Append(player.transform.position.y >= 3000f)
+        text.Append("<b>Unreachable Scrap debug</b>  in crypt: ").Append(player.transform.position.y >= Plugin.DungeonHeight)
             .Append("  pickaxe: ").Append(_pickaxeNow)
             .Append("  style: ").Append(Plugin.Style.Value)
             .Append("  shader: ").Append(_glowShader != null ? _glowShader.name : "none").Append(_additive ? " (adds)" : string.Empty)
@@ -953,7 +953,7 @@ internal static class Markers
             return;
         }
         Explained[id] = why;
-        Plugin.Log.LogInfo("[ElviVik] Crosshair on scrap bit " + bit.name + ": " + why + ".");
+        Plugin.Log.LogInfo(Plugin.LogTag + "Crosshair on scrap bit " + bit.name + ": " + why + ".");
     }
 
     private static string TouchingBlocks(Collider bit)

@@ -80,7 +80,7 @@ namespace ElviVik
 
             // The random suffix gives each load its own Harmony id. UnpatchSelf then removes only
             // this instance's patches.
-            _harmony = new Harmony("melmeria.valheim.unreachablescrap." + System.Guid.NewGuid().ToString("N").Substring(0, 8));
+            _harmony = new Harmony(Guid + "." + System.Guid.NewGuid().ToString("N").Substring(0, 8));
 
             try
             {
@@ -88,7 +88,7 @@ namespace ElviVik
             }
             catch (Exception ex)
             {
-                Log.LogWarning(LogTag + "Mod hub: could not add Melmeria's Unreachable Scrap: " + ex.Message);
+                Log.LogWarning(LogTag + "Mod hub: could not add " + PluginName + ": " + ex.Message);
             }
 
             bool reach = Reach.Patch(_harmony);
