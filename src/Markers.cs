@@ -974,7 +974,7 @@ internal static class Markers
                 names.Add(name);
             }
         }
-        return names.Count == 0 ? "none" : string.Join(", ", names.ToArray());
+        return names.Count == 0 ? "none" : string.Join(", ", names);
     }
 
     private static void GlowFrame(Marker m, float fade, Transform cam, Color colour, float now)

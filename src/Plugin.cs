@@ -119,11 +119,8 @@ namespace ElviVik
             }
             catch (Exception ex)
             {
-                if (Log == null)
-                {
-                    // Already gone.
-                }
-                else
+                // The log may already be gone.
+                if (Log != null)
                 {
                     Log.LogWarning(LogTag + "Mod hub: " + ex.Message);
                 }
@@ -251,7 +248,7 @@ namespace ElviVik
 
         internal static string Describe()
         {
-            return _pairs.Count == 0 ? "none" : string.Join(", ", new List<string>(_pairs).ToArray());
+            return _pairs.Count == 0 ? "none" : string.Join(", ", _pairs);
         }
 
         private static readonly Dictionary<int, Kind> Cache = new Dictionary<int, Kind>();
@@ -449,19 +446,19 @@ namespace ElviVik
 
             // Owner Attack with skipVisibility true lets the emitted code read Attack's non-public
             // fields directly. This is cheaper per call than FieldInfo.GetValue.
-            var method = new System.Reflection.Emit.DynamicMethod("ElviVik_get_" + name, typeof(object),
+            var method = new DynamicMethod("ElviVik_get_" + name, typeof(object),
                 new[] { typeof(Attack) }, typeof(Attack), true);
             var il = method.GetILGenerator();
-            il.Emit(System.Reflection.Emit.OpCodes.Ldarg_0);
-            il.Emit(System.Reflection.Emit.OpCodes.Ldfld, field);
+            il.Emit(OpCodes.Ldarg_0);
+            il.Emit(OpCodes.Ldfld, field);
             // Value-type fields are boxed so the delegate can return object. m_pickaxeSpecial is
             // later unboxed with a (bool) cast, which throws if the field is not a bool.
             if (field.FieldType.IsValueType)
             {
-                il.Emit(System.Reflection.Emit.OpCodes.Box, field.FieldType);
+                il.Emit(OpCodes.Box, field.FieldType);
             }
 
-            il.Emit(System.Reflection.Emit.OpCodes.Ret);
+            il.Emit(OpCodes.Ret);
             return (Func<Attack, object>)method.CreateDelegate(typeof(Func<Attack, object>));
         }
 
