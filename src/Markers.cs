@@ -59,7 +59,7 @@ internal static class Markers
     private static int _pileMask = -1;
     private static int _blockMask = -1;
     private static readonly Dictionary<int, Mesh> GlowMeshes = new Dictionary<int, Mesh>();
-    private static readonly HashSet<int> NoOutline = new HashSet<int>();
+    private static readonly HashSet<int> Unmarkable = new HashSet<int>();
     private static readonly Dictionary<int, bool> Touching = new Dictionary<int, bool>();
     private static readonly HashSet<int> LowStuck = new HashSet<int>();
     /// <summary>
@@ -76,7 +76,7 @@ internal static class Markers
     private sealed class Marker
     {
         public Collider Bit;
-        public GameObject Edges;
+        public GameObject Visual;
         public Material Mat;
         public float FlashUntil;
         public float NextAt;
@@ -85,7 +85,7 @@ internal static class Markers
         public bool Logged;
         public bool IsGlow;
         public float Phase;
-        public float LastK;
+        public float LastStrength;
         public float LastSize;
         public readonly List<Vector3> Points = new List<Vector3>();
         /// <summary>
@@ -169,7 +169,7 @@ internal static class Markers
             List<Marker> shown = new List<Marker>(Shown.Values);
             foreach (KeyValuePair<int, Mesh> entry in new List<KeyValuePair<int, Mesh>>(GlowMeshes))
             {
-                if (!shown.Exists(m => m.IsGlow && m.Edges != null && m.Edges.GetComponent<MeshFilter>().sharedMesh == entry.Value))
+                if (!shown.Exists(m => m.IsGlow && m.Visual != null && m.Visual.GetComponent<MeshFilter>().sharedMesh == entry.Value))
                 {
                     Object.Destroy(entry.Value);
                     GlowMeshes.Remove(entry.Key);
@@ -225,7 +225,7 @@ internal static class Markers
         float glintLength = GlintTime / speed;
         foreach (Marker marker in Shown.Values)
         {
-            if (marker.Edges == null || marker.Bit == null || cam == null)
+            if (marker.Visual == null || marker.Bit == null || cam == null)
             {
                 continue;
             }
@@ -277,7 +277,7 @@ internal static class Markers
             // The wave rises from 0 to 1 and back over the glint's life.
             float wave = Mathf.Sin(Mathf.PI * age / glintLength);
             Show(marker, true);
-            Transform glint = marker.Edges.transform;
+            Transform glint = marker.Visual.transform;
             Vector3 toSpot = marker.At - cam.position;
             float spotDistance = toSpot.magnitude;
             // Pulls the star toward the camera so it isn't hidden in rock: at least 0.3 m, or 15%
@@ -292,7 +292,7 @@ internal static class Markers
             // A big glint ignores the distance fade and uses GlowPulse (1.6). Normal glints use
             // 0.6 times the fade.
             float strength = wave * Plugin.HighlightBrightness.Value * (marker.Big ? GlowPulse : 0.6f) * (marker.Big ? 1f : fade) * FogBoost(Vector3.Distance(cam.position, glint.position));
-            marker.LastK = strength;
+            marker.LastStrength = strength;
             marker.LastSize = glint.localScale.x;
             if (marker.Mat != null)
             {
@@ -389,13 +389,13 @@ internal static class Markers
             keep.Add(id);
             Marker marker;
             // Recreated when missing or when its object was destroyed.
-            if (!Shown.TryGetValue(id, out marker) || marker.Edges == null)
+            if (!Shown.TryGetValue(id, out marker) || marker.Visual == null)
             {
                 marker = Make(bit);
                 if (marker == null)
                 {
-                    // NoOutline only makes the log appear once per bit.
-                    if (Plugin.LogDetails.Value && NoOutline.Add(id))
+                    // Unmarkable only makes the log appear once per bit.
+                    if (Plugin.LogDetails.Value && Unmarkable.Add(id))
                     {
                         Plugin.Log.LogInfo(Plugin.LogTag + "Could not highlight stuck scrap bit " + bit.name + " (no see-through shader, or no shape to glow).");
                     }
@@ -825,15 +825,15 @@ internal static class Markers
                 continue;
             }
             string name = ShortName(marker.Bit);
-            bool on = marker.Edges != null && marker.Edges.activeInHierarchy;
-            Renderer renderer = marker.Edges != null ? marker.Edges.GetComponent<Renderer>() : null;
+            bool on = marker.Visual != null && marker.Visual.activeInHierarchy;
+            Renderer renderer = marker.Visual != null ? marker.Visual.GetComponent<Renderer>() : null;
             text.Append(name).Append(": ").Append(marker.Points.Count).Append(" spots, ")
                 .Append(cam != null ? Vector3.Distance(cam.transform.position, marker.Bit.bounds.center).ToString("0.0") : "?").Append(" m, ")
                 .Append(on
-                    ? "<color=lime>GLINT ON</color> k=" + marker.LastK.ToString("0.00") + " size=" + marker.LastSize.ToString("0.00")
+                    ? "<color=lime>GLINT ON</color> k=" + marker.LastStrength.ToString("0.00") + " size=" + marker.LastSize.ToString("0.00")
                     : "off, next in " + Mathf.Max(0f, marker.NextAt - Time.time).ToString("0.0") + " s")
                 .Append(renderer != null
-                    ? "  renderer " + (renderer.enabled ? "on" : "OFF") + " q" + (marker.Mat != null ? marker.Mat.renderQueue.ToString() : "?") + " layer " + LayerMask.LayerToName(marker.Edges.layer)
+                    ? "  renderer " + (renderer.enabled ? "on" : "OFF") + " q" + (marker.Mat != null ? marker.Mat.renderQueue.ToString() : "?") + " layer " + LayerMask.LayerToName(marker.Visual.layer)
                     : "  no renderer")
                 .Append('\n');
         }
@@ -856,9 +856,9 @@ internal static class Markers
                 DbgMark(cam, point, "<color=yellow>+</color>");
             }
             DbgMark(cam, marker.Bit.bounds.center, "<color=cyan>" + ShortName(marker.Bit) + "</color>");
-            if (marker.Edges != null && marker.Edges.activeInHierarchy)
+            if (marker.Visual != null && marker.Visual.activeInHierarchy)
             {
-                DbgMark(cam, marker.Edges.transform.position, "<color=red><b>*</b></color>");
+                DbgMark(cam, marker.Visual.transform.position, "<color=red><b>*</b></color>");
             }
         }
     }
@@ -1039,14 +1039,14 @@ internal static class Markers
         renderer.receiveShadows = false;
         // Created inactive. Tick turns it on once it has a strength.
         glow.SetActive(false);
-        return new Marker { Bit = bit, Edges = glow, Mat = mat, IsGlow = true, Phase = Random.value };
+        return new Marker { Bit = bit, Visual = glow, Mat = mat, IsGlow = true, Phase = Random.value };
     }
 
     private static void Show(Marker m, bool on)
     {
-        if (m.Edges != null && m.Edges.activeSelf != on)
+        if (m.Visual != null && m.Visual.activeSelf != on)
         {
-            m.Edges.SetActive(on);
+            m.Visual.SetActive(on);
         }
     }
 
@@ -1075,7 +1075,7 @@ internal static class Markers
         renderer.shadowCastingMode = ShadowCastingMode.Off;
         renderer.receiveShadows = false;
         glint.SetActive(false);
-        return new Marker { Bit = bit, Edges = glint, Mat = mat };
+        return new Marker { Bit = bit, Visual = glint, Mat = mat };
     }
 
     // Spots on the bit the camera can see directly.
@@ -1213,9 +1213,9 @@ internal static class Markers
         {
             return;
         }
-        if (m.Edges != null)
+        if (m.Visual != null)
         {
-            Object.Destroy(m.Edges);
+            Object.Destroy(m.Visual);
         }
         if (m.Mat != null)
         {

@@ -697,27 +697,27 @@ namespace ElviVik
                 // The ray stops at the drop point itself, so blocks beyond the drop do not count.
                 // Any one qualifying hit is enough, so the order RaycastAll returns hits in does
                 // not matter.
-                foreach (RaycastHit hit2 in Physics.RaycastAll(chest, span / along, along, Plugin.SolidAndPileMask, QueryTriggerInteraction.Ignore))
+                foreach (RaycastHit rayHit in Physics.RaycastAll(chest, span / along, along, Plugin.SolidAndPileMask, QueryTriggerInteraction.Ignore))
                 {
-                    if (hit2.collider == null)
+                    if (rayHit.collider == null)
                     {
                         continue;
                     }
 
-                    if (hit2.collider.transform.IsChildOf(rock.transform) || hit2.collider.transform.IsChildOf(player.transform))
+                    if (rayHit.collider.transform.IsChildOf(rock.transform) || rayHit.collider.transform.IsChildOf(player.transform))
                     {
                         continue; // the rock itself, or the player
                     }
 
                     // Only crypt blocks count as being in the way.
-                    if (!Plugin.InCryptRoom(hit2.collider))
+                    if (!Plugin.InCryptRoom(rayHit.collider))
                     {
                         continue;
                     }
 
                     if (Plugin.LogDetails.Value)
                     {
-                        Plugin.Log.LogInfo(Plugin.LogTag + "Loot of a buried scrap bit moved to your feet (rock in the way: " + Plugin.ParentName(hit2.collider) + "/" + hit2.collider.name + ").");
+                        Plugin.Log.LogInfo(Plugin.LogTag + "Loot of a buried scrap bit moved to your feet (rock in the way: " + Plugin.ParentName(rayHit.collider) + "/" + rayHit.collider.name + ").");
                     }
 
                     // Half a metre above the feet. Every drop of this hit that the check moves
